@@ -40,3 +40,18 @@ public static class CorrectionStatuses
     public const string Approved = "Approved";
     public const string Rejected = "Rejected";
 }
+
+/// <summary>One break as the shift maths sees it.</summary>
+public sealed record BreakSpan(DateTime Start, DateTime? End, bool IsPaid);
+
+/// <summary>The figures of one shift, and what stops them being final.</summary>
+public sealed record ShiftCalculation(
+    int? WorkedMinutes,
+    int? RoundedWorkedMinutes,
+    int UnpaidBreakMinutes,
+    int PaidBreakMinutes,
+    bool Complete,
+    IReadOnlyList<string> Issues)
+{
+    public int TotalBreakMinutes => UnpaidBreakMinutes + PaidBreakMinutes;
+}

@@ -37,5 +37,5 @@ public static class Formats
     public static string SignedHours(int minutes) =>
         (minutes >= 0 ? "+" : "-") + ((decimal)Math.Abs(minutes) / 60).ToString("0.00", System.Globalization.CultureInfo.InvariantCulture);
 
-    public static string Plural(int n, string word) => $"{n} {word}{(n == 1 ? "" : "s")}";
+    public static string Plural(this int n, string word) => $"{n} {word}{(n == 1 ? "" : "s")}";
 }

@@ -97,3 +97,15 @@ public sealed class LeaveLedgerEntry
     /// <summary>Balance after this entry. Not stored, computed when viewing a balance.</summary>
     public int RunningBalance { get; set; }
 }
+
+public sealed class LeaveRequestHistory
+{
+    public long Id { get; set; }
+    public long LeaveRequestId { get; set; }
+    public string FromStatus { get; set; } = "";
+    public string ToStatus { get; set; } = "";
+    public string Note { get; set; } = "";
+    public long? UserId { get; set; }
+    public string UserName { get; set; } = "";
+    public DateTime OccurredAt { get; set; }
+}

@@ -32,3 +32,14 @@ public sealed class TimesheetEntry
     public string LeaveType { get; set; } = "";
     public string Notes { get; set; } = "";
 }
+
+public sealed class TimesheetApproval
+{
+    public long Id { get; set; }
+    public long TimesheetId { get; set; }
+    public string Action { get; set; } = "";
+    public string Note { get; set; } = "";
+    public long? UserId { get; set; }
+    public string UserName { get; set; } = "";
+    public DateTime OccurredAt { get; set; }
+}

@@ -12,8 +12,8 @@ namespace PelneNix.Core.Validation;
 /// </summary>
 public static partial class Rules
 {
-    public static string Clean(string? value) => (value ?? "").Trim();
-    public static bool IsBlank(string? value) => string.IsNullOrWhiteSpace(value);
+    public static string Clean(this string? value) => (value ?? "").Trim();
+    public static bool IsBlank(this string? value) => string.IsNullOrWhiteSpace(value);
 
     [GeneratedRegex(@"^[^@\s]+@[^@\s]+\.[^@\s.]{2,}$", RegexOptions.CultureInvariant)]
     private static partial Regex EmailPattern();

@@ -3,7 +3,7 @@ using PelneNix.Core;
 
 namespace PelneNix.Data.Repositories;
 
-public static class EmployeeRepository
+public static partial class EmployeeRepository
 {
     private const string Select = @"SELECT e.*, COALESCE(d.Name, '') AS DepartmentName,
        COALESCE(s.FirstName || ' ' || s.LastName, '') AS SupervisorName
