@@ -51,7 +51,7 @@ public sealed class BackupService
     /// <param name="kind">Manual, Automatic, or the pre-restore safety copy.</param>
     public string Create(string kind = "Manual", string? destinationFolder = null)
     {
-        if (kind == "Manual") session.Require(Permission.BackupDataManually);
+        if (kind == "Manual") session.Require(Permission.ManageBackups);
 
         string folder = destinationFolder ?? (kind == "Safety" ? paths.Backups : Folder);
         Directory.CreateDirectory(folder);
@@ -302,7 +302,7 @@ public sealed class BackupService
     /// </summary>
     public RestoreResult Restore(string file)
     {
-        session.Require(Permission.RestoreData);
+        session.Require(Permission.RestoreBackups);
 
         var check = Validate(file);
         if (!check.IsValid) return new RestoreResult(false, check.Message, null);

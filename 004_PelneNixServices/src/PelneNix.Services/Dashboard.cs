@@ -52,10 +52,10 @@ public sealed class DashboardService
         var today = _clock.Today;
 
         var day = _attendance.Day(today);
-        var clockedIn = day.Count(r => r.State is AttendanceState.ClockedIn or AttendanceState.OnBreak);
-        var onLeave = day.Count(r => r.Leave is not null && r.State == AttendanceState.None);
+        var clockedIn = day.Count(r => r.State is AttendanceState.Working or AttendanceState.OnBreak);
+        var onLeave = day.Count(r => r.Leave is not null && r.State == AttendanceState.NotClockedIn);
         var onBreak = day.Count(r => r.State == AttendanceState.OnBreak);
-        var notStarted = day.Count(r => r.Leave is null && r.State == AttendanceState.None);
+        var notStarted = day.Count(r => r.Leave is null && r.State == AttendanceState.NotClockedIn);
         var clockedOut = day.Count(r => r.State == AttendanceState.ClockedOut);
 
         var actions = new List<ActionItem>();
@@ -95,7 +95,7 @@ public sealed class DashboardService
                              .Where(r => r.Status == "Approved" && r.EndDate >= today)
                              .OrderBy(r => r.StartDate).ToList();
         if (upcoming.Count > 0)
-            actions.Add(new ActionItem(ActionKind.UpcomingLeave, upcoming.Count, upcoming.Count.Plural("Upcoming Leave"), "Next 14 days"));
+            actions.Add(new ActionItem(ActionKind.UpcomingLeave, upcoming.Count, upcoming.Count.Plural("Upcoming Leave"), "Next 14 days", Urgent: false));
 
         return new DashboardData
         {

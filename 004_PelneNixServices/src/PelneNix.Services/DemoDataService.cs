@@ -175,7 +175,7 @@ public sealed class DemoDataService
 
         // A leave request that's already been approved (so balances look lived-in).
         var tomorrowLeave = _app.Leave.Submit(new LeaveRequest { EmployeeId = e5.Id, LeaveTypeId = personal.Id, StartDate = woolworthsDay, EndDate = woolworthsDay,
-            RequestedMinutes = 6 * 60, Reason = "Unwell — medical certificate provided." }, lodgedByEmployeeId: null);
+            RequestedMinutes = 6 * 60, Reason = "Unwell — medical certificate provided." }, attachmentSource: null);
         _app.Leave.Approve(tomorrowLeave.Id, "Get well soon.");
 
         // Further requests: some are approved, the rest are left pending for the approval workflow demo.
@@ -190,9 +190,9 @@ public sealed class DemoDataService
                 LeaveTypeId = annual.Id,
                 StartDate = today,
                 EndDate = today.AddDays(1),
-                RequestedMinutes = _app.Leave.SuggestMinutes(e2.Id, today, today.AddDays(1), partialFirstDay: false),
+                RequestedMinutes = _app.Leave.SuggestMinutes(e2.Id, today, today.AddDays(1), false, null, null),
                 Reason = "Family visit",
-            }, lodgedByEmployeeId: null);
+            }, attachmentSource: null);
             _app.Leave.Approve(familyVisit.Id, "");
         }
 
@@ -230,7 +230,7 @@ public sealed class DemoDataService
             {
                 TimesheetWeek ts = _app.Timesheets.Week(emp.Id, review);
                 if (ts.HasRecords && ts.Warnings.Count == 0 && !ts.IsApproved)
-                    _app.Timesheets.Approve(emp.Id, review, comments: "Checked against the site diary.");
+                    _app.Timesheets.Approve(emp.Id, review, note: "Checked against the site diary.");
             }
 
         // ---- Staff documents & certificates -------------------------------

@@ -71,7 +71,7 @@ public sealed class EmployeeService(Database db, UserSession session, AuditServi
 
     public void UpdateDepartment(Department d)
     {
-        session.Require(Permission.ManageLookups);
+        session.Require(Permission.ManageEmployees);
         ValidationResult result = Validators.Department(d.Name);
         using DbSession s = db.Begin();
         Department? dup = DepartmentRepository.ByName(s, d.Name);
@@ -272,7 +272,7 @@ public sealed class EmployeeService(Database db, UserSession session, AuditServi
         using DbSession s = db.Begin();
         Employee e = EmployeeRepository.Get(s, employeeId) ?? throw new BusinessRuleException("That employee no longer exists.");
         EmployeeRepository.SetKioskPin(s, employeeId, PasswordHasher.Hash(pin, KioskPinIterations));
-        audit.Write(s, AuditActions.KioskPinSet, "Employee", employeeId, "Time Clock PIN set for " + e.FullName + ".");
+        audit.Write(s, AuditActions.EmployeePinSet, "Employee", employeeId, "Time Clock PIN set for " + e.FullName + ".");
         s.Commit();
     }
 
@@ -283,7 +283,7 @@ public sealed class EmployeeService(Database db, UserSession session, AuditServi
         using DbSession s = db.Begin();
         Employee e = EmployeeRepository.Get(s, employeeId) ?? throw new BusinessRuleException("That employee no longer exists.");
         EmployeeRepository.SetKioskPin(s, employeeId, "");
-        audit.Write(s, AuditActions.KioskPinSet, "Employee", employeeId, "Time Clock PIN removed for " + e.FullName + ".");
+        audit.Write(s, AuditActions.EmployeePinSet, "Employee", employeeId, "Time Clock PIN removed for " + e.FullName + ".");
         s.Commit();
     }
 
@@ -316,7 +316,7 @@ public sealed class EmployeeService(Database db, UserSession session, AuditServi
                 ? "Too many incorrect PINs. The Time Clock is paused for you for 2 minutes."
                 : "That PIN isn't right. Please try again.");
         }
-        EmployeeRepository.RecordKioskAttempt(s, e.Id, true);
+        EmployeeRepository.RecordKioskAttempt(s, e.Id, true, null);
         return new KioskSignInResult(true, "", e);
     }
 
@@ -496,8 +496,8 @@ public sealed class EmployeeService(Database db, UserSession session, AuditServi
     /// <summary>Without permission to view employee details only the contact list is exported; with it, the personal details too.</summary>
     public string Export(string path, EmployeeFilter? filter = null)
     {
-        session.Require(Permission.ViewEmployeeList);
-        bool personal = session.Can(Permission.ViewEmployeeDetails);
+        session.Require(Permission.ViewEmployees);
+        bool personal = session.Can(Permission.ViewPersonalDetails);
         List<Employee> employees = List(filter ?? new EmployeeFilter());
 
         List<string> headers = personal

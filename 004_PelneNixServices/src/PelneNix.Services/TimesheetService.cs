@@ -141,7 +141,7 @@ public sealed class TimesheetService
         session.Commit();
 
         var employees = EmployeeRepository.List(session,
-            new EmployeeFilter(Department: departmentId, IncludeInactive: false));
+            new EmployeeFilter(DepartmentId: departmentId, IncludeArchived: false));
 
         return employees
             .Where(e => e.Status == "Active"
@@ -414,7 +414,7 @@ public sealed class TimesheetService
 
     public void AddNote(long employeeId, DateTime anyDayInWeek, string note)
     {
-        session.Require(Permission.AddShiftNotes);
+        session.Require(Permission.ManageAttendance);
         if (Rules.IsBlank(note))
             throw new ValidationException(new ValidationResult().Add("Note", "Write a note.", "Required"));
 
@@ -457,11 +457,11 @@ public sealed class TimesheetService
     /// </summary>
     public string ExportForPayroll(string path, DateTime from, DateTime to, bool approvedOnly = true)
     {
-        session.Require(Permission.ExportData);
+        session.Require(Permission.RunReports);
         using var s = db.Open();
 
         var rows = new List<IReadOnlyList<string>>();
-        foreach (var e in EmployeeRepository.List(s, new EmployeeFilter(IncludeInactive: true)))
+        foreach (var e in EmployeeRepository.List(s, new EmployeeFilter(IncludeArchived: true)))
         {
             for (var weekStart = WeekOf(from); weekStart <= to; weekStart = weekStart.AddDays(7))
             {
@@ -476,8 +476,8 @@ public sealed class TimesheetService
                         e.EmployeeNumber,
                         e.FullName,
                         day.Date.ToString("yyyy-MM-dd"),
-                        Formats.Time(day.ClockIn, blankIfMissing: true),
-                        Formats.Time(day.ClockOut, blankIfMissing: true),
+                        Formats.Time(day.ClockIn),
+                        Formats.Time(day.ClockOut),
                         Formats.Hours(day.UnpaidBreakMinutes),
                         day.WorkedMinutes is { } w ? Formats.Hours(w) : "",
                         day.LeaveMinutes > 0 ? Formats.Hours(day.LeaveMinutes) : "",

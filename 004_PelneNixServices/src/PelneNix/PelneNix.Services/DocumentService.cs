@@ -119,7 +119,7 @@ public sealed class DocumentService
     /// <summary>Copy a file into the managed folder and attach it to an employee.</summary>
     public EmployeeDocument Add(NewDocument d)
     {
-        session.Require(Permission.EditDocuments);
+        session.Require(Permission.ManageDocuments);
         ValidationResult result = Validators.Document(
             d.EmployeeId, d.DocumentTypeId, d.Title, d.SourceFile, d.IssueDate, d.ExpiryDate, true);
         if (!Rules.IsBlank(d.SourceFile))
@@ -184,7 +184,7 @@ public sealed class DocumentService
     /// </summary>
     public EmployeeDocument UpdateDetails(EmployeeDocument d)
     {
-        session.Require(Permission.EditDocuments);
+        session.Require(Permission.ManageDocuments);
         Validators.Document(d.EmployeeId, d.DocumentTypeId, d.Title, null, d.IssueDate, d.ExpiryDate, false)
             .ThrowIfInvalid();
         using var s = db.Begin();
@@ -203,7 +203,7 @@ public sealed class DocumentService
     /// <summary>Archive a document - out of active lists but kept on the record. Never deletes.</summary>
     public void Archive(long id, string reason = "")
     {
-        session.Require(Permission.EditDocuments);
+        session.Require(Permission.ManageDocuments);
         using var s = db.Begin();
         EmployeeDocument current = DocumentRepository.Get(s, id)
             ?? throw new BusinessRuleException("That document no longer exists.");
@@ -231,7 +231,7 @@ public sealed class DocumentService
     {
         using var s = db.Open();
         return DocumentRepository.List(s, new DocumentFilter(
-            ExpiringByDate: clock.Today.AddDays(withinDays)));
+            ExpiringBefore: clock.Today.AddDays(withinDays)));
     }
 
     /// <summary>The status of a document's expiry - see <see cref="ExpiryCalculator"/>.</summary>

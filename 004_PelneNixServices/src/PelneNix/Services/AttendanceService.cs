@@ -69,10 +69,10 @@ public sealed class AttendanceService(Database db, UserSession session, AuditSer
             .FirstOrDefault(r => r.EmployeeId == employeeId && r.Status == "Missing Clock-Out");
 
         var state = open is null
-            ? todays.Any(r => r.ClockOut is not null) ? AttendanceState.Done : AttendanceState.Out
+            ? todays.Any(r => r.ClockOut is not null) ? AttendanceState.ClockedOut : AttendanceState.NotClockedIn
             : open.Breaks.Any(b => b.EndTime is null) ? AttendanceState.OnBreak : AttendanceState.Working;
 
-        var leave = LeaveRepository.List(s, new LeaveFilter(employeeId, StartDateTo: today, EndDateFrom: today, Status: "Approved"))
+        var leave = LeaveRepository.List(s, new LeaveFilter(employeeId, To: today, From: today, Status: "Approved"))
             .FirstOrDefault();
 
         // Today's total = today's closed shifts, plus live time on anything still open.
@@ -103,7 +103,7 @@ public sealed class AttendanceService(Database db, UserSession session, AuditSer
     /// <param name="source">Where the punch came from.</param>
     public AttendanceRecord ClockIn(long employeeId, string source = "Time Clock")
     {
-        session.Require(Permission.ClockInOut);
+        session.Require(Permission.UseTimeClock);
 
         using var s = db.Begin();
         FlagStale(s);
@@ -144,7 +144,7 @@ public sealed class AttendanceService(Database db, UserSession session, AuditSer
     /// <param name="paid">Whether it's paid, or null to follow Settings.</param>
     public BreakRecord StartBreak(long employeeId, string breakType = null, bool? paid = null)
     {
-        session.Require(Permission.ClockInOut);
+        session.Require(Permission.UseTimeClock);
 
         using var s = db.Begin();
         FlagStale(s);
@@ -177,7 +177,7 @@ public sealed class AttendanceService(Database db, UserSession session, AuditSer
     /// <param name="employeeId">The employee.</param>
     public void EndBreak(long employeeId)
     {
-        session.Require(Permission.ClockInOut);
+        session.Require(Permission.UseTimeClock);
 
         using var s = db.Begin();
 
@@ -198,7 +198,7 @@ public sealed class AttendanceService(Database db, UserSession session, AuditSer
     /// <param name="employeeId">The employee.</param>
     public AttendanceRecord ClockOut(long employeeId)
     {
-        session.Require(Permission.ClockInOut);
+        session.Require(Permission.UseTimeClock);
 
         using var s = db.Begin();
 
@@ -237,7 +237,7 @@ public sealed class AttendanceService(Database db, UserSession session, AuditSer
     /// <param name="q">The shift, its break and why.</param>
     public AttendanceRecord AddManualEntry(ManualEntryRequest q)
     {
-        session.Require(Permission.EditAttendance);
+        session.Require(Permission.ManageAttendance);
 
         var result = Validators.ManualEntry(q.EmployeeId, q.Date, q.ClockIn, q.ClockOut, q.Reason, clock.Now);
 
@@ -257,7 +257,7 @@ public sealed class AttendanceService(Database db, UserSession session, AuditSer
         if (result.IsValid)
         {
             // Two shifts can't overlap.
-            var overlap = AttendanceRepository.Overlapping(s, q.EmployeeId, q.ClockIn, q.ClockOut).FirstOrDefault();
+            var overlap = AttendanceRepository.Overlapping(s, q.EmployeeId, q.ClockIn, q.ClockOut, 0).FirstOrDefault();
             if (overlap is not null)
                 result.Add("ClockIn", $"This overlaps another shift for {employee!.DisplayName} ({Formats.Time(overlap.ClockIn)} – {(overlap.ClockOut is { } oc ? Formats.Time(oc) : "still open")}). Correct that shift instead.", "Overlap");
         }
@@ -319,7 +319,7 @@ public sealed class AttendanceService(Database db, UserSession session, AuditSer
     public AttendanceCorrection Correct(long attendanceId, string field, DateTime? correctedValue, string reason,
         long? breakId = null)
     {
-        session.Require(Permission.EditAttendance);
+        session.Require(Permission.ManageAttendance);
         return CorrectCore(attendanceId, field, correctedValue, reason, breakId, session.Can(Permission.ApproveTimesheets), session.Name);
     }
 
@@ -335,7 +335,7 @@ public sealed class AttendanceService(Database db, UserSession session, AuditSer
     public AttendanceCorrection RequestCorrection(long employeeId, long attendanceId, string field,
         DateTime? correctedValue, string reason)
     {
-        session.Require(Permission.ClockInOut);
+        session.Require(Permission.UseTimeClock);
 
         var record = Get(attendanceId)
             ?? throw new BusinessRuleException("That attendance record no longer exists.");
@@ -489,7 +489,7 @@ public sealed class AttendanceService(Database db, UserSession session, AuditSer
     /// </summary>
     public AttendanceCorrection AddMissedBreak(long attendanceId, DateTime start, DateTime end, bool paid, string reason)
     {
-        session.Require(Permission.EditAttendance);
+        session.Require(Permission.ManageAttendance);
 
         var result = new ValidationResult();
         if (end <= start) result.Add("BreakEnd", "Break end must be after the break start.", "TimeOrder");
@@ -715,7 +715,7 @@ public sealed class AttendanceService(Database db, UserSession session, AuditSer
     /// <param name="notes">The new notes.</param>
     public void SetNotes(long attendanceId, string notes)
     {
-        session.Require(Permission.EditAttendance);
+        session.Require(Permission.ManageAttendance);
 
         using var s = db.Begin();
 
@@ -748,7 +748,7 @@ public sealed class AttendanceService(Database db, UserSession session, AuditSer
             .Where(r => r.Status == "Open" && r.BusinessDate < date.Date && date.Date == clock.Today)
             .ToLookup(r => r.EmployeeId);
 
-        var leave = LeaveRepository.List(s, new LeaveFilter(Status: "Approved", StartDateTo: date, EndDateFrom: date, DepartmentId: departmentId))
+        var leave = LeaveRepository.List(s, new LeaveFilter(Status: "Approved", To: date, From: date, DepartmentId: departmentId))
             .ToLookup(l => l.EmployeeId);
 
         var rows = new List<DayAttendanceRow>();
@@ -758,7 +758,7 @@ public sealed class AttendanceService(Database db, UserSession session, AuditSer
             var calcs = mine.Select(Calc).ToList();
 
             var open = mine.FirstOrDefault(r => r.Status == "Open");
-            var state = open is null ? mine.Any(r => r.ClockOut is not null) ? AttendanceState.Done : AttendanceState.Out
+            var state = open is null ? mine.Any(r => r.ClockOut is not null) ? AttendanceState.ClockedOut : AttendanceState.NotClockedIn
                 : open.Breaks.Any(b => b.EndTime is null) ? AttendanceState.OnBreak : AttendanceState.Working;
 
             // A day with nobody clocked in has no total at all, rather than a zero.
@@ -779,7 +779,7 @@ public sealed class AttendanceService(Database db, UserSession session, AuditSer
                 WorkedMinutes = worked,
                 Warnings = mine.Select((r, i) => (Record: r, Calc: calcs[i]))
                     .Where(x => x.Record.Status != "Open")
-                    .SelectMany(x => x.Calc.Warnings)
+                    .SelectMany(x => x.Calc.Issues)
                     .Distinct()
                     .ToList(),
             });

@@ -38,7 +38,7 @@ public sealed class LeaveService
 
     public LeaveType SaveType(LeaveType t)
     {
-        session.Require(Permission.ManageLeaveTypes);
+        session.Require(Permission.ManageSettings);
         return SaveTypeCore(t, null);
     }
 
@@ -154,7 +154,7 @@ public sealed class LeaveService
 
     private LeaveRequest SaveCore(LeaveRequest q, string? attachmentSource, bool submit)
     {
-        session.Require(Permission.RequestLeave);
+        session.Require(Permission.ManageLeave);
         q.Reason = (q.Reason ?? "").Trim();
         q.StartDate = q.StartDate.Date;
         q.EndDate = q.EndDate.Date;
@@ -342,7 +342,7 @@ public sealed class LeaveService
     /// <summary>Cancel a draft, or a pending (reverses nothing) / approved (reverses the ledger debit) request.</summary>
     public LeaveRequest Cancel(long id, string reason)
     {
-        session.Require(Permission.RequestLeave);
+        session.Require(Permission.ManageLeave);
         if (Rules.IsBlank(reason))
             throw new ValidationException(new ValidationResult().Add("Reason", "Give a reason for cancelling this request.", "Required"));
 
@@ -464,7 +464,7 @@ public sealed class LeaveService
     /// </summary>
     public LeaveLedgerEntry Adjust(long employeeId, long leaveTypeId, string transactionType, int minutes, DateTime? date, string reason)
     {
-        session.Require(Permission.ManageLeaveBalances);
+        session.Require(Permission.AdjustLeaveBalances);
         var v = Validators.LedgerAdjustment(employeeId, leaveTypeId, transactionType, minutes, reason, date);
         using var s = db.Begin();
         var type = leaveTypeId > 0 ? LeaveRepository.Type(s, leaveTypeId) : null;
