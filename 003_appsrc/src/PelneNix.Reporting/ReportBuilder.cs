@@ -33,7 +33,7 @@ public sealed class ReportBuilder
 
     public ReportDocument Build(ReportKind kind, ReportFilter f)
     {
-        app.Session.Require(Permission.ViewReports);
+        app.Session.Require(Permission.RunReports);
         if (kind == ReportKind.AuditHistory) app.Session.Require(Permission.ViewAudit);
 
         ReportDefinition definition = ReportCatalog.Get(kind);
@@ -134,13 +134,13 @@ public sealed class ReportBuilder
             new[] { "Employee ID", "Name", "Position", "Department", "Employment Type", "Start Date", "Phone", "Email", "Status" },
             list.Select(e => (IReadOnlyList<string>)new[] { e.EmployeeNumber, e.FullName, e.Position, e.DepartmentName,
                 e.EmploymentType, D(e.StartDate), e.Phone, e.Email, e.IsArchived ? "Archived" : e.Status }).ToList(),
-            new float[] { .8f, 1.4f, 1.2f, 1f, 1f, .8f, 1f, 1.8f, .9f }, statusColumn: 8,
-            tone: StatusTone));
+            new float[] { .8f, 1.4f, 1.2f, 1f, 1f, .8f, 1f, 1.8f, .9f }, StatusColumn: 8,
+            ToneOf: StatusTone));
     }
 
     private void EmployeeDetail(ReportDocument doc, Employee e)
     {
-        bool complianceOnDetail = app.Session.Can(Permission.ViewEmployeeCompliance);
+        bool complianceOnDetail = app.Session.Can(Permission.ViewPersonalDetails);
 
         doc.Blocks.Add(new HeadingBlock(e.FullName + " — " + e.Position));
         var facts = new List<(string, string)>
@@ -179,19 +179,19 @@ public sealed class ReportBuilder
         var docs = app.Documents.List(new DocumentFilter(EmployeeId: e.Id));
         doc.Blocks.Add(new HeadingBlock("Documents"));
         doc.Blocks.Add(docs.Count == 0
-            ? new ParagraphBlock("No documents recorded.", muted: true)
+            ? new ParagraphBlock("No documents recorded.", Muted: true)
             : new TableBlock(
                 new[] { "Title", "Type", "Number", "Issued", "Expires", "Status" },
                 docs.Select(d => (IReadOnlyList<string>)new[] { d.Title, d.DocumentTypeName, d.DocumentNumber,
                     D(d.IssueDate), D(d.ExpiryDate), app.Documents.Status(d) }).ToList(),
-                statusColumn: 5, tone: StatusTone));
+                StatusColumn: 5, ToneOf: StatusTone));
 
         // Attendance for the last four weeks.
         DateTime today = app.Clock.Today;
         var att = app.Attendance.Records(today.AddDays(-28), today, e.Id);
         doc.Blocks.Add(new HeadingBlock("Attendance — last 4 weeks"));
         doc.Blocks.Add(att.Count == 0
-            ? new ParagraphBlock("No attendance recorded in the last four weeks.", muted: true)
+            ? new ParagraphBlock("No attendance recorded in the last four weeks.", Muted: true)
             : AttendanceTable(att, withEmployee: false));
 
         var requests = app.Leave.Requests(new LeaveFilter(EmployeeId: e.Id)).Take(15).ToList();
@@ -201,7 +201,7 @@ public sealed class ReportBuilder
             doc.Blocks.Add(new TableBlock(
                 new[] { "Leave type", "Dates", "Hours", "Status" },
                 requests.Select(q => (IReadOnlyList<string>)new[] { q.LeaveTypeName, q.DateText, H(q.RequestedMinutes), q.Status }).ToList(),
-                statusColumn: 3, tone: StatusTone));
+                StatusColumn: 3, ToneOf: StatusTone));
         }
     }
 
@@ -239,8 +239,8 @@ public sealed class ReportBuilder
         var foot = header.Select(_ => "").ToList();
         foot[0] = "Total"; foot[header.IndexOf("Worked")] = Dur(worked);
 
-        return new TableBlock(header, rows, widths, statusColumn: header.IndexOf("Status"),
-            tone: StatusTone, footer: foot);
+        return new TableBlock(header, rows, widths, StatusColumn: header.IndexOf("Status"),
+            ToneOf: StatusTone, Footer: foot);
     }
 
     private void Attendance(ReportDocument doc, ReportFilter f, DateTime from, DateTime to)
@@ -294,10 +294,10 @@ public sealed class ReportBuilder
         doc.Blocks.Add(new TableBlock(
             new[] { "Employee ID", "Employee", "Date", "Clock In", "Clock Out", "Break", "Worked (h)", "Leave", "Timesheet" },
             rows, new float[] { .8f, 1.3f, 1.1f, .7f, .7f, .6f, .8f, 1.4f, .9f },
-            statusColumn: 8, tone: StatusTone,
-            footer: new[] { "Total", "", "", "", "", "", H(worked), H(leave), "" }));
+            StatusColumn: 8, ToneOf: StatusTone,
+            Footer: new[] { "Total", "", "", "", "", "", H(worked), H(leave), "" }));
         doc.Blocks.Add(new ParagraphBlock("Hours are calculated from recorded clock-in, clock-out and unpaid break times. " +
-            "PelneNix does not calculate wages, tax, superannuation or award conditions.", muted: true));
+            "PelneNix does not calculate wages, tax, superannuation or award conditions.", Muted: true));
     }
 
     private void ManualEntries(ReportDocument doc, ReportFilter f, DateTime from, DateTime to)
@@ -330,7 +330,7 @@ public sealed class ReportBuilder
                 c.RequestedByName,
                 c.CorrectedByName.Length > 0 ? c.CorrectedByName + ", " + Formats.DateTime(c.CorrectedAt?.ToLocalTime()) : "",
                 c.Status }).ToList(),
-            new float[] { .8f, 1.1f, .8f, 1.1f, 1.1f, 2.2f, 1f, 1.3f, .8f }, statusColumn: 8, tone: StatusTone));
+            new float[] { .8f, 1.1f, .8f, 1.1f, 1.1f, 2.2f, 1f, 1.3f, .8f }, StatusColumn: 8, ToneOf: StatusTone));
     }
 
     private void Approvals(ReportDocument doc, ReportFilter f, DateTime from, DateTime to)
@@ -341,7 +341,7 @@ public sealed class ReportBuilder
             new[] { "When", "Employee", "Week Starting", "Action", "By", "Note" },
             history.Select(a => (IReadOnlyList<string>)new[] { Formats.DateTime(a.OccurredAt.ToLocalTime()),
                 a.EmployeeName, D(a.WeekStart), a.Action, a.UserName, a.Note }).ToList(),
-            new float[] { 1.1f, 1.2f, .9f, 1f, 1f, 2.4f }, statusColumn: 3, tone: StatusTone));
+            new float[] { 1.1f, 1.2f, .9f, 1f, 1f, 2.4f }, StatusColumn: 3, ToneOf: StatusTone));
 
         var leave = app.Leave.Requests(new LeaveFilter(f.EmployeeId))
                        .Where(q => q.ReviewedAt is { } r && r.ToLocalTime().Date >= from && r.ToLocalTime().Date <= to)
@@ -351,7 +351,7 @@ public sealed class ReportBuilder
             new[] { "Reviewed", "Employee", "Leave Type", "Dates", "Hours", "Decision", "By", "Note" },
             leave.Select(q => (IReadOnlyList<string>)new[] { Formats.DateTime(q.ReviewedAt?.ToLocalTime()),
                 q.EmployeeName, q.LeaveTypeName, q.DateText, H(q.RequestedMinutes), q.Status, q.ReviewedByName, q.ReviewNote }).ToList(),
-            new float[] { 1.1f, 1.2f, 1.1f, 1.4f, .6f, .8f, 1f, 1.8f }, statusColumn: 5, tone: StatusTone));
+            new float[] { 1.1f, 1.2f, 1.1f, 1.4f, .6f, .8f, 1f, 1.8f }, StatusColumn: 5, ToneOf: StatusTone));
     }
 
     private void Leave(ReportDocument doc, ReportFilter f, DateTime from, DateTime to)
@@ -374,7 +374,7 @@ public sealed class ReportBuilder
                 D(q.StartDate) + (q.IsPartialDay && q.StartTime is { } st ? " " + T(DateTime.Today + st) : ""),
                 D(q.EndDate) + (q.IsPartialDay && q.EndTime is { } et ? " " + T(DateTime.Today + et) : ""),
                 H(q.RequestedMinutes), q.Reason, q.Status, q.ReviewedByName, q.ReviewNote }).ToList(),
-            new float[] { 1.2f, 1.1f, .9f, .9f, .6f, 1.8f, .8f, 1f, 1.5f }, statusColumn: 6, tone: StatusTone));
+            new float[] { 1.2f, 1.1f, .9f, .9f, .6f, 1.8f, .8f, 1f, 1.5f }, StatusColumn: 6, ToneOf: StatusTone));
     }
 
     private void Balances(ReportDocument doc, ReportFilter f)
@@ -402,7 +402,7 @@ public sealed class ReportBuilder
         doc.Blocks.Add(new ParagraphBlock(
             "Balances are recorded figures: opening or imported balances, configured accruals, approved leave " +
             "and manual adjustments entered in PelneNix. They are not a determination of any statutory entitlement " +
-            "— check entitlements against the relevant award, agreement or the Fair Work Ombudsman.", muted: true));
+            "— check entitlements against the relevant award, agreement or the Fair Work Ombudsman.", Muted: true));
     }
 
     private void LeaveCalendar(ReportDocument doc, ReportFilter f, DateTime from, DateTime to)
@@ -445,9 +445,9 @@ public sealed class ReportBuilder
             new[] { "Employee", "Document", "Type", "Number", "Expiry Date", "Status" },
             list.Select(d => (IReadOnlyList<string>)new[] { d.EmployeeName, d.Title, d.DocumentTypeName, d.DocumentNumber,
                 D(d.ExpiryDate), Core.ExpiryCalculator.Describe(d.ExpiryDate, today) }).ToList(),
-            new float[] { 1.3f, 1.4f, 1.3f, 1f, .8f, 1.2f }, statusColumn: 5, tone: StatusTone));
+            new float[] { 1.3f, 1.4f, 1.3f, 1f, .8f, 1.2f }, StatusColumn: 5, ToneOf: StatusTone));
         doc.Blocks.Add(new ParagraphBlock("Expiry dates are as entered in PelneNix. This report states dates only; " +
-            "it does not determine whether a person may lawfully perform any work.", muted: true));
+            "it does not determine whether a person may lawfully perform any work.", Muted: true));
     }
 
     private static string Count(List<EmployeeDocument> list, DateTime today, int min, int max)
@@ -455,7 +455,7 @@ public sealed class ReportBuilder
 
     private void Audit(ReportDocument doc, DateTime from, DateTime to)
     {
-        var events = app.Audit.List(new AuditFilter(From: from.ToUniversalTime(), To: to.AddDays(1).ToUniversalTime(), Limit: 5000));
+        var events = app.Audit.List(new AuditFilter(FromUtc: from.ToUniversalTime(), ToUtc: to.AddDays(1).ToUniversalTime(), Limit: 5000));
         doc.Blocks.Add(new TableBlock(
             new[] { "When", "User", "Action", "Record", "Description" },
             events.Select(a => (IReadOnlyList<string>)new[] { Formats.DateTime(a.OccurredAt.ToLocalTime()),
