@@ -37,7 +37,7 @@ public sealed class LicenceManager(Database db, SettingsService settings, AuditS
     public int TrialDaysRemaining =>
         DateTime.TryParse(settings.Get(TrialStartKey), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var start)
             ? TrialCalculator.DaysRemaining(start, clock.UtcNow)
-            : TrialCalculator.TrialDays;
+            : settings.SetupComplete ? 0 : TrialCalculator.TrialDays;   // once set up, a trial start that went missing doesn't restart it
 
     /// <summary>Records the start of the trial, as part of the first-run setup.</summary>
     internal void StartTrial(DbSession s) => SettingsRepository.Set(s, TrialStartKey, clock.UtcNow.ToString("O"));
