@@ -292,7 +292,7 @@ public sealed class EmployeeService(Database db, UserSession session, AuditServi
     /// </summary>
     public KioskSignInResult KioskSignIn(long employeeId, string pin)
     {
-        session.Require(Permission.ManageAttendance);
+        session.Require(Permission.UseTimeClock);
         using DbSession s = db.Open();
         Employee? e = EmployeeRepository.Get(s, employeeId);
         if (e is null || e.IsArchived || e.Status != EmployeeStatuses.Active)
