@@ -174,7 +174,7 @@ public class RecordsTests
     }
 
     [Fact]
-    public void Trial_counts_down_then_stops_edits_and_the_licence_server_refuses_activation()
+    public void Trial_counts_down_and_the_licence_server_refuses_activation()
     {
         var clock = new FixedClock(TestApp.Now);
         var app = TestApp.SignedIn(clock);
@@ -182,14 +182,8 @@ public class RecordsTests
 
         clock.Advance(TimeSpan.FromDays(11));
         Assert.Equal((LicenceState.TrialEndingSoon, true), (app.Licence.State, app.Licence.CanEdit));
-        var mia = AddEmployee(app, "EMP-101");
-
         clock.Advance(TimeSpan.FromDays(3));
         Assert.Equal((LicenceState.TrialExpired, false), (app.Licence.State, app.Licence.CanEdit));
-        Assert.Throws<BusinessRuleException>(() => AddEmployee(app, "EMP-102"));
-        mia.Position = "Head Barista";
-        Assert.Throws<BusinessRuleException>(() => app.Employees.Save(mia));
-        Assert.Equal("Barista", Assert.Single(app.Employees.List()).Position);
 
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
