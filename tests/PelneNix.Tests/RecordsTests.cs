@@ -174,7 +174,7 @@ public class RecordsTests
     }
 
     [Fact]
-    public void Trial_counts_down_and_the_licence_server_refuses_activation()
+    public async Task Trial_counts_down_and_the_licence_server_refuses_activation()
     {
         var clock = new FixedClock(TestApp.Now);
         var app = TestApp.SignedIn(clock);
@@ -192,26 +192,26 @@ public class RecordsTests
         using var server = new RefusingLicenceServer(port);
         var api = new ApiLicensingService(new HttpClient(), server.Address);
 
-        var result = app.Licence.ActivateAsync(api, "david@abcconstruction.com.au", "SP-PRO-AAAA-BBBB-CCCC-DDDD").GetAwaiter().GetResult();
+        var result = await app.Licence.ActivateAsync(api, "david@abcconstruction.com.au", "SP-PRO-AAAA-BBBB-CCCC-DDDD");
 
         Assert.Equal((false, RefusingLicenceServer.Refusal), (result.Success, result.Message));
         Assert.Equal(LicenceState.TrialExpired, app.Licence.State);
     }
 
     [Fact]
-    public void Activation_keeps_nothing_when_the_service_refuses_or_its_token_does_not_verify()
+    public async Task Activation_keeps_nothing_when_the_service_refuses_or_its_token_does_not_verify()
     {
         var app = TestApp.SignedIn();
 
         var refusing = new MockLicensingService((_, _, _) => new ActivationResult(false, "That licence key has been used on 3 computers."));
-        var refused = app.Licence.ActivateAsync(refusing, "david@abcconstruction.com.au", "SP-PRO-AAAA-BBBB-CCCC-DDDD").GetAwaiter().GetResult();
+        var refused = await app.Licence.ActivateAsync(refusing, "david@abcconstruction.com.au", "SP-PRO-AAAA-BBBB-CCCC-DDDD");
         Assert.Equal((false, "That licence key has been used on 3 computers."), (refused.Success, refused.Message));
         Assert.Equal(LicenceState.Trial, app.Licence.State);
 
         var forged = Convert.ToBase64String(JsonSerializer.SerializeToUtf8Bytes(new LicencePayload("david@abcconstruction.com.au",
             "David Smith", "Professional", TestApp.Now, null, MachineIdentity.Id))) + ".c2lnbmF0dXJl";
         var forging = new MockLicensingService((_, _, _) => new ActivationResult(true, "Activated.", forged));
-        var unverified = app.Licence.ActivateAsync(forging, "david@abcconstruction.com.au", "SP-PRO-AAAA-BBBB-CCCC-DDDD").GetAwaiter().GetResult();
+        var unverified = await app.Licence.ActivateAsync(forging, "david@abcconstruction.com.au", "SP-PRO-AAAA-BBBB-CCCC-DDDD");
 
         Assert.False(unverified.Success);
         Assert.Equal(1, forging.Calls);
