@@ -10,12 +10,12 @@ public sealed class Database
 {
     private readonly string connectionString;
 
+    // Microsoft.Data.Sqlite writes dates (in the form Format gives), times and decimals as text; Dapper is shown how to read them back.
     static Database()
     {
-        SqlMapper.AddTypeHandler(new TextHandler<DateTime>(Format, s => DateTime.Parse(s, CultureInfo.InvariantCulture)));
-        SqlMapper.AddTypeHandler(new TextHandler<TimeSpan>(t => t.ToString("c"), s => TimeSpan.Parse(s, CultureInfo.InvariantCulture)));
-        SqlMapper.AddTypeHandler(new TextHandler<decimal>(d => d.ToString(CultureInfo.InvariantCulture),
-            s => decimal.Parse(s, NumberStyles.Number, CultureInfo.InvariantCulture)));
+        SqlMapper.AddTypeHandler(new TextHandler<DateTime>(s => DateTime.Parse(s, CultureInfo.InvariantCulture)));
+        SqlMapper.AddTypeHandler(new TextHandler<TimeSpan>(s => TimeSpan.Parse(s, CultureInfo.InvariantCulture)));
+        SqlMapper.AddTypeHandler(new TextHandler<decimal>(s => decimal.Parse(s, NumberStyles.Number, CultureInfo.InvariantCulture)));
     }
 
     public Database(AppPaths paths) => connectionString = ConnectionString(paths.DatabaseFile, pooling: true);
@@ -72,13 +72,9 @@ public sealed class Database
         return c;
     }
 
-    private sealed class TextHandler<T>(Func<T, string> write, Func<string, T> read) : SqlMapper.TypeHandler<T>
+    private sealed class TextHandler<T>(Func<string, T> read) : SqlMapper.TypeHandler<T>
     {
-        public override void SetValue(IDbDataParameter parameter, T? value)
-        {
-            parameter.DbType = DbType.String;
-            parameter.Value = value is null ? DBNull.Value : write(value);
-        }
+        public override void SetValue(IDbDataParameter parameter, T? value) => parameter.Value = value;
 
         public override T Parse(object value) => value is T t ? t : read(Convert.ToString(value, CultureInfo.InvariantCulture)!);
     }
