@@ -1,4 +1,3 @@
-using System.Globalization;
 using System.Security.Cryptography;
 using System.Text.Json;
 using PelneNix.Core;
@@ -14,8 +13,6 @@ namespace PelneNix.Services;
 public sealed class LicenceManager(Database db, SettingsService settings, AuditService audit, AppPaths paths, IClock clock, AppLog log,
     Func<string>? licencePublicKey, Func<string>? machineId)
 {
-    private const string TrialStartKey = "TrialStartUtc";
-
     private string MachineId => machineId?.Invoke() ?? MachineIdentity.Id;
 
     public LicenceState State
@@ -35,12 +32,12 @@ public sealed class LicenceManager(Database db, SettingsService settings, AuditS
     public bool CanEdit => State != LicenceState.TrialExpired;
 
     public int TrialDaysRemaining =>
-        DateTime.TryParse(settings.Get(TrialStartKey), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var start)
+        settings.TrialStartUtc is { } start
             ? TrialCalculator.DaysRemaining(start, clock.UtcNow)
             : settings.SetupComplete ? 0 : TrialCalculator.TrialDays;   // once set up, a trial start that went missing doesn't restart it
 
     /// <summary>Records the start of the trial, as part of the first-run setup.</summary>
-    internal void StartTrial(DbSession s) => SettingsRepository.Set(s, TrialStartKey, clock.UtcNow.ToString("O"));
+    internal void StartTrial(DbSession s) => SettingsRepository.Set(s, nameof(settings.TrialStartUtc), clock.UtcNow.ToString("O"));
 
     /// <summary>Asks the licence service to activate this computer. A token is kept only when it verifies here.</summary>
     public async Task<ActivationResult> ActivateAsync(ILicensingService service, string email, string key, CancellationToken cancellationToken = default)

@@ -51,6 +51,11 @@ public sealed class SettingsService(Database db)
     public string BackupFolder => Get(nameof(BackupFolder));
     public bool ReportIncludeLogo => GetBool(nameof(ReportIncludeLogo), true);
 
-    public DateTime? LastBackupUtc =>
-        DateTime.TryParse(Get(nameof(LastBackupUtc)), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var t) ? t : null;
+    public DateTime? LastBackupUtc => GetUtc(nameof(LastBackupUtc));
+
+    /// <summary>When the trial began; recorded by the first-run setup.</summary>
+    public DateTime? TrialStartUtc => GetUtc(nameof(TrialStartUtc));
+
+    private DateTime? GetUtc(string key) =>
+        DateTime.TryParse(Get(key), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var t) ? t : null;
 }
