@@ -175,6 +175,7 @@ public class TimeClockTests
         Assert.Equal(90, day[ann.Id].WorkedMinutes);
         Assert.Equal(AttendanceState.OnBreak, day[ben.Id].State);
         Assert.Equal(("Unpaid Leave", AttendanceState.NotClockedIn), (day[cat.Id].StatusText, day[cat.Id].State));
+        Assert.Equal("Missing Clock-Out", day[dan.Id].StatusText);
         Assert.Equal(dan.Id, Assert.Single(app.Attendance.MissingClockOuts()).EmployeeId);
         Assert.Equal("Missing Clock-Out", app.Attendance.Day(Yesterday).Single(r => r.Employee.Id == dan.Id).StatusText);
     }
