@@ -40,6 +40,9 @@ public class ReportingTests
             Assert.True(doc.RowCount > 0, $"{kind} has no rows from the sample business.");
         }
 
+        var upcoming = reports.Build(ReportKind.DocumentExpiry, new ReportFilter { Status = "Next 30 Days" });
+        Assert.Equal("Expires in 12 days", Assert.Single(upcoming.PrimaryTable!.Rows)[5]);
+
         var noEmployee = Assert.Throws<ValidationException>(() => reports.Build(ReportKind.EmployeeDetail, new ReportFilter()));
         Assert.True(noEmployee.Result.Has("Required"));
         var backwards = Assert.Throws<ValidationException>(() => reports.Build(ReportKind.Attendance,

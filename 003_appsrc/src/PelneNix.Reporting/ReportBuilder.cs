@@ -432,7 +432,7 @@ public sealed class ReportBuilder
             list = list.Where(d => ids.Contains(d.EmployeeId)).ToList();
         }
         int within = f.Status switch { "Expired" => -1, "Next 7 Days" => 7, "Next 30 Days" => 30, "Next 60 Days" => 60, "Next 90 Days" => 90, _ => int.MaxValue };
-        list = list.Where(d => within == -1 ? d.ExpiryDate < today : (d.ExpiryDate!.Value - today).TotalDays <= within)
+        list = list.Where(d => within == -1 ? d.ExpiryDate < today : (d.ExpiryDate!.Value - today).TotalDays <= within && (within == int.MaxValue || d.ExpiryDate >= today))
                    .OrderBy(d => d.ExpiryDate).ToList();
 
         doc.Blocks.Add(new SummaryBlock(new[]
