@@ -745,7 +745,7 @@ public sealed class AttendanceService(Database db, UserSession session, AuditSer
 
         // A shift from an earlier day is always someone's forgotten clock-out.
         var forgotten = AttendanceRepository.WithoutClockOut(s, DateTime.MaxValue)
-            .Where(r => r.Status is "Open" or "Missing Clock-Out" && r.BusinessDate < date.Date && date.Date == clock.Today)
+            .Where(r => r.BusinessDate < date.Date && date.Date == clock.Today)
             .ToLookup(r => r.EmployeeId);
 
         var leave = LeaveRepository.List(s, new LeaveFilter(Status: "Approved", To: date, From: date, DepartmentId: departmentId))
