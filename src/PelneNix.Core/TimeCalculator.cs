@@ -45,8 +45,8 @@ public static class TimeCalculator
 
         // Keep the full precision the closed breaks already have (seconds) rather than truncating to whole
         // minutes before subtracting them from the shift.
-        var unpaidSeconds = ClosedBreakMinutesSeconds(list, clockIn, outTime, false);
-        var paidSeconds = ClosedBreakMinutesSeconds(list, clockIn, outTime, true);
+        var unpaidSeconds = ClosedBreakSeconds(list, clockIn, outTime, false);
+        var paidSeconds = ClosedBreakSeconds(list, clockIn, outTime, true);
 
         var grossSeconds = (outTime - clockIn).TotalSeconds;
         if (grossSeconds / 60.0 > LongShiftMinutes) issues.Add($"Shift is longer than {LongShiftMinutes / 60} hours.");
@@ -70,9 +70,9 @@ public static class TimeCalculator
     }
 
     private static int ClosedBreakMinutes(List<BreakSpan> list, DateTime clockIn, DateTime? clockOut, bool paid) =>
-        (int)Math.Round(ClosedBreakMinutesSeconds(list, clockIn, clockOut, paid) / 60.0, MidpointRounding.AwayFromZero);
+        (int)Math.Round(ClosedBreakSeconds(list, clockIn, clockOut, paid) / 60.0, MidpointRounding.AwayFromZero);
 
-    private static double ClosedBreakMinutesSeconds(List<BreakSpan> list, DateTime clockIn, DateTime? clockOut, bool paid)
+    private static double ClosedBreakSeconds(List<BreakSpan> list, DateTime clockIn, DateTime? clockOut, bool paid)
     {
         double total = 0;
         foreach (var b in list.Where(b => b.IsPaid == paid && b.End is not null))

@@ -140,7 +140,7 @@ public sealed class ReportBuilder
 
     private void EmployeeDetail(ReportDocument doc, Employee e)
     {
-        bool complianceOnDetail = app.Session.Can(Permission.ViewPersonalDetails);
+        bool personal = app.Session.Can(Permission.ViewPersonalDetails);
 
         doc.Blocks.Add(new HeadingBlock(e.FullName + " — " + e.Position));
         var facts = new List<(string, string)>
@@ -153,7 +153,7 @@ public sealed class ReportBuilder
             ("Standard day", Dur(e.StandardDayMinutes)),
             ("Time Clock PIN", e.HasKioskPin ? "Set" : "Not set")
         };
-        if (complianceOnDetail)
+        if (personal)
         {
             // Personal and employment-rate fields travel with the same right the application gets them with.
             facts.AddRange(new[]
@@ -218,7 +218,7 @@ public sealed class ReportBuilder
             string extra = string.Join("; ", new[]
             {
                 a.IsManual ? "MANUAL ENTRY: " + a.ManualReason : "",
-                a.CorrectionCount > 0 ? Formats.Plural(a.CorrectionCount, "correction") ?? "" : "",
+                a.CorrectionCount > 0 ? Formats.Plural(a.CorrectionCount, "correction") : "",
                 a.Notes
             }.Where(x => x.Length > 0));
             var row = new List<string>
@@ -324,8 +324,8 @@ public sealed class ReportBuilder
         doc.Blocks.Add(new TableBlock(
             new[] { "Shift Date", "Employee", "Field", "Original", "Corrected", "Reason", "Requested By", "Approved By", "Status" },
             list.Select(c => (IReadOnlyList<string>)new[] { D(c.BusinessDate), c.EmployeeName, c.FieldName,
-                c.OriginalValue is { } or1 ? Formats.DateTime(or1) : "Not recorded",
-                (c.CorrectedValue is { } v ? Formats.DateTime(v) : "") + (c.CorrectedEnd is { } e4 ? " – " + T(e4) : ""),
+                c.OriginalValue is { } original ? Formats.DateTime(original) : "Not recorded",
+                (c.CorrectedValue is { } v ? Formats.DateTime(v) : "") + (c.CorrectedEnd is { } correctedEnd ? " – " + T(correctedEnd) : ""),
                 c.Reason + (c.ReviewNote.Length > 0 ? " (Review: " + c.ReviewNote + ")" : ""),
                 c.RequestedByName,
                 c.CorrectedByName.Length > 0 ? c.CorrectedByName + ", " + Formats.DateTime(c.CorrectedAt?.ToLocalTime()) : "",

@@ -8,7 +8,7 @@ using PelneNix.Data.Repositories;
 namespace PelneNix.Services;
 
 /// <summary>
-/// Demo Mode (v1): creates fictitious but realistic employees, departments, attendance, leave and documents so the
+/// Demo Mode: creates fictitious but realistic employees, departments, attendance, leave and documents so the
 /// product can be demonstrated with believable history — opening leave balances, three weeks of clock-ins and breaks,
 /// corrections, pending and approved leave requests, and expiring certificates. The "DemoData" setting records that it
 /// has been loaded.
@@ -99,7 +99,7 @@ public sealed class DemoDataService
         var types = _app.Leave.Types();
         LeaveType annual = types.First(t => t.Name == "Annual Leave");
         LeaveType personal = types.First(t => t.Name.StartsWith("Personal"));
-        LeaveType parental = types.First(t => t.Name == "Unpaid Leave");
+        LeaveType unpaid = types.First(t => t.Name == "Unpaid Leave");
 
         DateTime openingStamp = today.AddDays(-60);
         foreach ((Employee emp, int annualHours, int personalHours) in new[]
@@ -116,7 +116,7 @@ public sealed class DemoDataService
         DateTime firstWeek = thisWeek.AddDays(-21);
 
         var rng = new Random(20260930); // deterministic demo data
-        DateTime woolworthsDay = thisWeek.AddDays(-5);
+        DateTime sickDay = thisWeek.AddDays(-5);
 
         using (DbSession s = _app.Db.Begin())
         {
@@ -134,7 +134,7 @@ public sealed class DemoDataService
                         [e5.Id] = (9 * 60 + 5, 6, new[] { DayOfWeek.Tuesday, DayOfWeek.Wednesday, DayOfWeek.Thursday }),
                     };
                     if (!schedule[emp.Id].Days.Contains(day.DayOfWeek)) continue;
-                    if (emp.Id == e5.Id && day == woolworthsDay) continue;  // e5 was off sick this day
+                    if (emp.Id == e5.Id && day == sickDay) continue;  // e5 was off sick this day
 
                     int startMinute = schedule[emp.Id].StartMinute + rng.Next(-6, 9);
                     DateTime clockIn = day.AddMinutes(startMinute);
@@ -174,9 +174,9 @@ public sealed class DemoDataService
             "Stayed back to finish the site office clean but clocked out early by mistake.");
 
         // A leave request that's already been approved (so balances look lived-in).
-        var tomorrowLeave = _app.Leave.Submit(new LeaveRequest { EmployeeId = e5.Id, LeaveTypeId = personal.Id, StartDate = woolworthsDay, EndDate = woolworthsDay,
+        var sickLeave = _app.Leave.Submit(new LeaveRequest { EmployeeId = e5.Id, LeaveTypeId = personal.Id, StartDate = sickDay, EndDate = sickDay,
             RequestedMinutes = 6 * 60, Reason = "Unwell — medical certificate provided." }, attachmentSource: null);
-        _app.Leave.Approve(tomorrowLeave.Id, "Get well soon.");
+        _app.Leave.Approve(sickLeave.Id, "Get well soon.");
 
         // Further requests: some are approved, the rest are left pending for the approval workflow demo.
         DayOfWeek seedDow = today.DayOfWeek;
@@ -200,11 +200,11 @@ public sealed class DemoDataService
         _app.Leave.Submit(new LeaveRequest { EmployeeId = e1.Id, LeaveTypeId = annual.Id, StartDate = nextPending, EndDate = nextPending.AddDays(1), RequestedMinutes = 2 * 456, Reason = "Long weekend away" }, null);
 
         DateTime thirdPending = NextWeekday(today.AddDays(9));
-        var pending = _app.Leave.Submit(new LeaveRequest { EmployeeId = e4.Id, LeaveTypeId = parental.Id, StartDate = thirdPending, EndDate = thirdPending.AddDays(4), RequestedMinutes = 5 * 144, Reason = "Overseas trip" }, null);
+        var pending = _app.Leave.Submit(new LeaveRequest { EmployeeId = e4.Id, LeaveTypeId = unpaid.Id, StartDate = thirdPending, EndDate = thirdPending.AddDays(4), RequestedMinutes = 5 * 144, Reason = "Overseas trip" }, null);
         _app.Leave.Approve(pending.Id, "Approved — enjoy the trip.");
 
         DateTime halfDayPending = NextWeekday(today.AddDays(21));
-        _app.Leave.Submit(new LeaveRequest { EmployeeId = e3.Id, LeaveTypeId = parental.Id, StartDate = halfDayPending, EndDate = halfDayPending,
+        _app.Leave.Submit(new LeaveRequest { EmployeeId = e3.Id, LeaveTypeId = unpaid.Id, StartDate = halfDayPending, EndDate = halfDayPending,
             RequestedMinutes = 38 * 12, Reason = "Moving house" }, null);
 
         // An approved multi-day request for the supervisor.

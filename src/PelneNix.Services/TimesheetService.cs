@@ -33,10 +33,10 @@ public sealed class TimesheetService
 
     public TimesheetWeek Week(long employeeId, DateTime anyDayInWeek)
     {
-        using var session = db.Begin();
-        FlagStale(session);
-        var week = WeekCore(session, employeeId, WeekOf(anyDayInWeek));
-        session.Commit();
+        using var s = db.Begin();
+        FlagStale(s);
+        var week = WeekCore(s, employeeId, WeekOf(anyDayInWeek));
+        s.Commit();
         return week;
     }
 
@@ -62,8 +62,8 @@ public sealed class TimesheetService
         var days = new List<TimesheetDay>();
         foreach (var date in WeekHelper.Days(weekStart))
         {
-            var records2 = records[date].ToList();
-            var calcs = records2.Select(r => TimeCalculator.Calculate(
+            var dayRecords = records[date].ToList();
+            var calcs = dayRecords.Select(r => TimeCalculator.Calculate(
                     r.ClockIn, r.ClockOut, AttendanceService.Spans(r), rounding))
                 .ToList();
 
@@ -71,7 +71,7 @@ public sealed class TimesheetService
             days.Add(new TimesheetDay
             {
                 Date = date,
-                Records = records2,
+                Records = dayRecords,
                 Calcs = calcs,
                 Leave = leaveRecord,
                 LeaveMinutes = leaveRecord is null ? 0 : LeaveMinutesOn(leaveRecord, date, workDays),
@@ -136,19 +136,19 @@ public sealed class TimesheetService
     public List<TimesheetSummary> Summaries(DateTime anyDayInWeek, long? departmentId = null)
     {
         var weekStart = WeekOf(anyDayInWeek);
-        using var session = db.Begin();
-        FlagStale(session);
-        session.Commit();
+        using var s = db.Begin();
+        FlagStale(s);
+        s.Commit();
 
-        var employees = EmployeeRepository.List(session,
+        var employees = EmployeeRepository.List(s,
             new EmployeeFilter(DepartmentId: departmentId, IncludeArchived: false));
 
         return employees
             .Where(e => e.Status == "Active"
-                || AttendanceRepository.ForEmployee(session, e.Id, weekStart, weekStart.AddDays(6)).Count > 0)
+                || AttendanceRepository.ForEmployee(s, e.Id, weekStart, weekStart.AddDays(6)).Count > 0)
             .Select(e =>
             {
-                var week = WeekCore(session, e.Id, weekStart);
+                var week = WeekCore(s, e.Id, weekStart);
                 return new TimesheetSummary(e, weekStart, week.Status, week.TotalWorkedMinutes,
                     week.TotalLeaveMinutes, week.Warnings.Count, week.HasRecords);
             })
@@ -163,11 +163,11 @@ public sealed class TimesheetService
         var oldest = current.AddDays(-7 * weeksBack);
         var result = new List<TimesheetSummary>();
 
-        using var session = db.Begin();
-        FlagStale(session);
-        session.Commit();
+        using var s = db.Begin();
+        FlagStale(s);
+        s.Commit();
 
-        var candidates = AttendanceRepository.ForRange(session, oldest, current.AddDays(-1), null, null)
+        var candidates = AttendanceRepository.ForRange(s, oldest, current.AddDays(-1), null, null)
             .Select(r => (EmployeeId: r.EmployeeId, WeekStart: WeekOf(r.BusinessDate)))
             .Distinct()
             .ToList()
@@ -175,7 +175,7 @@ public sealed class TimesheetService
 
         foreach (var (employeeId, weekStart) in candidates)
         {
-            var week = WeekCore(session, employeeId, weekStart);
+            var week = WeekCore(s, employeeId, weekStart);
             if (week.Status == "Needs Review")
                 result.Add(new TimesheetSummary(week.Employee, weekStart, week.Status,
                     week.TotalWorkedMinutes, week.TotalLeaveMinutes, week.Warnings.Count, true));
@@ -281,7 +281,7 @@ public sealed class TimesheetService
                     Notes = string.Join("; ", new[]
                     {
                         r.IsManual ? "Manual entry: " + r.ManualReason : "",
-                        r.CorrectionCount > 0 ? Formats.Plural(r.CorrectionCount, "correction") ?? "" : "",
+                        r.CorrectionCount > 0 ? Formats.Plural(r.CorrectionCount, "correction") : "",
                         r.Notes,
                     }.Where(x => x.Length > 0)),
                 };
@@ -438,14 +438,14 @@ public sealed class TimesheetService
     /// <summary>The frozen entries of an approved week, for printing.</summary>
     public List<TimesheetEntry> ApprovedEntries(long timesheetId)
     {
-        using var session = db.Open();
-        return TimesheetRepository.Entries(session, timesheetId);
+        using var s = db.Open();
+        return TimesheetRepository.Entries(s, timesheetId);
     }
 
     public List<ApprovalHistoryRow> ApprovalHistory(DateTime from, DateTime to, long? employeeId = null)
     {
-        using var session = db.Open();
-        return TimesheetRepository.ApprovalHistory(session, from.Date.ToUniversalTime(),
+        using var s = db.Open();
+        return TimesheetRepository.ApprovalHistory(s, from.Date.ToUniversalTime(),
             to.Date.AddDays(1).ToUniversalTime(), employeeId);
     }
 
