@@ -384,7 +384,7 @@ public sealed class AttendanceService(Database db, UserSession session, AuditSer
         };
 
         if (result.IsValid)
-            CheckResult(result, record, field, correctedValue!.Value, brk);
+            CheckFitsShift(result, record, field, correctedValue!.Value, brk);
 
         if (result.IsValid && original == correctedValue)
             result.Add("CorrectedValue", "That's the same as the recorded time.", "Same");
@@ -433,7 +433,7 @@ public sealed class AttendanceService(Database db, UserSession session, AuditSer
     /// <param name="field">Which time.</param>
     /// <param name="value">The new time.</param>
     /// <param name="brk">Which break, if the field is one.</param>
-    private static void CheckResult(ValidationResult r, AttendanceRecord a, string field, DateTime value, BreakRecord? brk)
+    private static void CheckFitsShift(ValidationResult r, AttendanceRecord a, string field, DateTime value, BreakRecord? brk)
     {
         var clockIn = field == "Clock In" ? value : a.ClockIn;
         var clockOut = field == "Clock Out" ? value : a.ClockOut;
@@ -442,7 +442,7 @@ public sealed class AttendanceService(Database db, UserSession session, AuditSer
             r.Add("CorrectedValue", field == "Clock In"
                 ? "Clock in must be before the clock-out time."
                 : "Clock out must be after the clock-in time.", "TimeOrder");
-        if (clockOut is { } o2 && (o2 - clockIn).TotalMinutes > 960)
+        if (clockOut is { } o2 && (o2 - clockIn).TotalMinutes > TimeCalculator.LongShiftMinutes)
             r.Add("CorrectedValue", "That would make the shift longer than 16 hours.", "TooLong");
 
         if (brk is not null)
@@ -615,7 +615,7 @@ public sealed class AttendanceService(Database db, UserSession session, AuditSer
             };
 
             var check = new ValidationResult();
-            CheckResult(check, record, c.FieldName, c.CorrectedValue!.Value, brk);
+            CheckFitsShift(check, record, c.FieldName, c.CorrectedValue!.Value, brk);
             if (!check.IsValid)
                 throw new BusinessRuleException($"This correction no longer fits the shift: {check.Errors[0].Message} Reject it and ask for a new request.");
 

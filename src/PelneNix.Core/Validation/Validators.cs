@@ -204,8 +204,8 @@ public static class Validators
         {
             if (clockOut.Value <= clockIn.Value)
                 r.Add("ClockOut", "Clock out must be after clock in.", "TimeOrder");
-            else if ((clockOut.Value - clockIn.Value).TotalMinutes > 16 * 60)
-                r.Add("ClockOut", $"A shift can't be longer than {16} hours. Check the times.", "TooLong");
+            else if ((clockOut.Value - clockIn.Value).TotalMinutes > TimeCalculator.LongShiftMinutes)
+                r.Add("ClockOut", $"A shift can't be longer than {TimeCalculator.LongShiftMinutes / 60} hours. Check the times.", "TooLong");
         }
         if (clockIn.HasValue && clockIn.Value > now.AddMinutes(5))
             r.Add("ClockIn", "Clock in can't be in the future.", "Future");
