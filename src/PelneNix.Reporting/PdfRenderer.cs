@@ -54,7 +54,7 @@ public static class PdfRenderer
 
     /// <summary>One rendered bitmap per page, for the in-app preview.</summary>
     public static IReadOnlyList<byte[]> ToImages(ReportDocument report, int dpi = 110) =>
-        Create(report).GenerateImages(new QuestPDF.Infrastructure.ImageGenerationSettings
+        Create(report).GenerateImages(new ImageGenerationSettings
         {
             ImageFormat = ImageFormat.Png,
             RasterDpi = dpi

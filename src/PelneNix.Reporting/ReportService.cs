@@ -7,7 +7,7 @@ namespace PelneNix.Reporting;
 /// <summary>Builds a report and turns it into files or a preview.</summary>
 public sealed class ReportService
 {
-    private PelneNix.Services.AppServices app;
+    private readonly AppServices app;
     private readonly ReportBuilder builder;
 
     public ReportService(AppServices app)
@@ -19,7 +19,7 @@ public sealed class ReportService
     public ReportDocument Build(ReportKind kind, ReportFilter filter) => builder.Build(kind, filter);
 
     public string DefaultFileName(ReportDocument doc, string extension) =>
-        $"{Core.Validation.Rules.SafeFileName(doc.Title, "file").Replace(' ', '-')}-{app.Clock.Now:yyyyMMdd-HHmmss}{extension}";
+        $"{Rules.SafeFileName(doc.Title, "file").Replace(' ', '-')}-{app.Clock.Now:yyyyMMdd-HHmmss}{extension}";
 
     private static string Describe(ReportDocument doc) => string.Join("; ",
         doc.Filters.Select(f => f.Label + ": " + f.Value).Prepend(doc.DateRange).Where(x => x.Length > 0));
@@ -32,7 +32,7 @@ public sealed class ReportService
         catch (Exception ex) when (ex is not ValidationException)
         {
             app.Log.Error("report.pdf", ex, doc.Title);
-            throw new PelneNix.Core.Validation.BusinessRuleException("We couldn't create the PDF. If a file with that name is open in another program, close it and try again.");
+            throw new BusinessRuleException("We couldn't create the PDF. If a file with that name is open in another program, close it and try again.");
         }
         app.Reports.Record(doc.Title, "PDF", Describe(doc), path);
         return path;
@@ -46,7 +46,7 @@ public sealed class ReportService
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException)
         {
             app.Log.Error("report.csv", ex, doc.Title);
-            throw new PelneNix.Core.Validation.BusinessRuleException("We couldn't save the CSV file. If it's open in Excel, close it and try again.");
+            throw new BusinessRuleException("We couldn't save the CSV file. If it's open in Excel, close it and try again.");
         }
         app.Reports.Record(doc.Title, "CSV", Describe(doc), path);
         return path;
@@ -57,7 +57,7 @@ public sealed class ReportService
     {
         try { return PdfRenderer.ToImages(doc, dpi); }
         catch (Exception ex) { app.Log.Error("report.preview", ex, doc.Title);
-            throw new PelneNix.Core.Validation.BusinessRuleException("We couldn't prepare the preview for this report."); }
+            throw new BusinessRuleException("We couldn't prepare the preview for this report."); }
     }
 
     /// <summary>Page images at higher resolution, for printing.</summary>

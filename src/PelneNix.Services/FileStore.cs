@@ -133,7 +133,7 @@ public sealed class FileStore
         var problem = CheckSource(source, kind);
         if (problem != null)
         {
-            throw new Core.Validation.ValidationException(new ValidationResult().Add("File", problem, "File"));
+            throw new ValidationException(new ValidationResult().Add("File", problem, "File"));
         }
 
         var full = Path.GetFullPath(source);
