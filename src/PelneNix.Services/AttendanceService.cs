@@ -442,7 +442,7 @@ public sealed class AttendanceService(Database db, UserSession session, AuditSer
             r.Add("CorrectedValue", field == "Clock In"
                 ? "Clock in must be before the clock-out time."
                 : "Clock out must be after the clock-in time.", "TimeOrder");
-        if (clockOut is { } o2 && (o2 - clockIn).TotalMinutes > TimeCalculator.LongShiftMinutes)
+        if (clockOut is { } outTime && (outTime - clockIn).TotalMinutes > TimeCalculator.LongShiftMinutes)
             r.Add("CorrectedValue", "That would make the shift longer than 16 hours.", "TooLong");
 
         if (brk is not null)
