@@ -138,6 +138,7 @@ public sealed class FileStore
 
         var full = Path.GetFullPath(source);
         var extension = Path.GetExtension(full).ToLowerInvariant();
+        if (kind is FileKind.Photo or FileKind.Logo && extension is ".gif" or ".bmp") extension = ".jpg"; // pictures are stored as PNG or JPEG
 
         var folder = kind switch
         {

@@ -191,6 +191,12 @@ public class StartAndPeopleTests
         Assert.Single(app.Employees.Active());
 
         Assert.Equal("DuplicatePerson", Assert.Single(app.Employees.CheckDuplicates(Staff("EMP-002", "MIA", "nguyen")).Warnings).Code);
+
+        var gif = Path.Combine(app.Paths.Temp, "mia.gif");
+        using (var picture = new System.Drawing.Bitmap(40, 30)) picture.Save(gif, System.Drawing.Imaging.ImageFormat.Gif);
+        app.Employees.SetPhoto(mia.Id, gif);
+        var photo = app.Employees.PhotoFile(app.Employees.Get(mia.Id)!)!;
+        Assert.Equal((".jpg", 0xFF), (Path.GetExtension(photo), File.ReadAllBytes(photo)[0]));
     }
 
     [Fact]
