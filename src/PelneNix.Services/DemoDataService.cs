@@ -205,7 +205,7 @@ public sealed class DemoDataService
 
         DateTime halfDayPending = NextWeekday(today.AddDays(21));
         _app.Leave.Submit(new LeaveRequest { EmployeeId = e3.Id, LeaveTypeId = unpaid.Id, StartDate = halfDayPending, EndDate = halfDayPending,
-            RequestedMinutes = 38 * 12, Reason = "Moving house" }, null);
+            RequestedMinutes = 38 * 6, Reason = "Moving house" }, null);
 
         // An approved multi-day request for the supervisor.
         DateTime multiDayPending = NextWeekday(today.AddDays(5));

@@ -233,6 +233,8 @@ public class RecordsTests
         Assert.NotEmpty(app.Attendance.Records(Today.AddDays(-21), Today));
         Assert.Contains(app.Leave.Requests(), r => r.Status == LeaveStatuses.Pending);
         Assert.Contains(app.Leave.Requests(), r => r.Status == LeaveStatuses.Approved);
+        var james = app.Employees.List().Single(e => e.EmployeeNumber == "EMP-003");
+        Assert.Equal(james.StandardDayMinutes / 2, app.Leave.Requests().Single(r => r.Reason == "Moving house").RequestedMinutes);
         var docs = app.Documents.List();
         Assert.Equal(10, docs.Count);
         Assert.All(docs, d => Assert.True(app.Documents.VerifyIntegrity(d)));
