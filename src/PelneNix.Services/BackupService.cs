@@ -123,6 +123,7 @@ public sealed class BackupService
         {
             log.Error("backup.failed", x);
             TryDelete(partial);
+            TryDelete(file);
             throw;
         }
         finally
@@ -144,7 +145,7 @@ public sealed class BackupService
     private void PruneAutomatic(string folder)
     {
         foreach (string old in Directory.EnumerateFiles(folder, "PelneNix-Auto-*.zip")
-                                        .OrderByDescending(f => f).Skip(AutomaticBackupsKept))
+                                        .OrderByDescending(File.GetLastWriteTimeUtc).Skip(AutomaticBackupsKept))
             TryDelete(old);
     }
 

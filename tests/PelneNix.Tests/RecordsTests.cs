@@ -135,6 +135,8 @@ public class RecordsTests
 
         clock.Advance(TimeSpan.FromDays(1));
         Assert.NotNull(app.Backup.RunAutomaticIfDue());
+        var sameSecond = Enumerable.Range(0, BackupService.AutomaticBackupsKept).Select(_ => app.Backup.Create("Automatic")).ToList();
+        Assert.Equal(sameSecond.Order(), Directory.EnumerateFiles(app.Backup.Folder, "PelneNix-Auto-*.zip").Order());
     }
 
     [Fact]
