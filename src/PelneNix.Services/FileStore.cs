@@ -138,7 +138,8 @@ public sealed class FileStore
 
         var full = Path.GetFullPath(source);
         var extension = Path.GetExtension(full).ToLowerInvariant();
-        if (kind is FileKind.Photo or FileKind.Logo && extension is ".gif" or ".bmp") extension = ".jpg"; // pictures are stored as PNG or JPEG
+        var image = kind is FileKind.Photo or FileKind.Logo;
+        if (image && extension is ".gif" or ".bmp") extension = ".jpg"; // pictures are stored as PNG or JPEG
 
         var folder = kind switch
         {
@@ -153,7 +154,6 @@ public sealed class FileStore
         var relative = Path.Combine(folder, storedName);
         var dest = paths.Resolve(relative);
 
-        var image = kind is FileKind.Photo or FileKind.Logo;
         if (image)
         {
             SaveResized(full, dest, kind == FileKind.Photo ? 600 : 800);
